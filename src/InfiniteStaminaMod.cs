@@ -1,11 +1,63 @@
+using System;
 using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 
 namespace InfiniteStaminaMod
 {
+    [BepInPlugin(ModGuid, "Infinite Stamina", "1.0.0")]
+    public sealed class Plugin : BaseUnityPlugin
+    {
+        public const string ModGuid = "InfiniteStaminaMod";
+
+        public static Plugin Instance { get; private set; }
+        public static ManualLogSource Log { get; private set; }
+
+        public ConfigEntry<bool> ModEnabled { get; private set; }
+        public ConfigEntry<bool> OnlySelectedActivities { get; private set; }
+        public ConfigEntry<bool> DebugLogging { get; private set; }
+        public ConfigEntry<bool> NoRunningStaminaDrain { get; private set; }
+        public ConfigEntry<bool> NoSwimmingStaminaDrain { get; private set; }
+        public ConfigEntry<bool> NoEncumberedStaminaDrain { get; private set; }
+        public ConfigEntry<bool> NoBuildingStaminaDrain { get; private set; }
+        public ConfigEntry<bool> NoHoeStaminaDrain { get; private set; }
+        public ConfigEntry<bool> NoCultivatorStaminaDrain { get; private set; }
+        public ConfigEntry<bool> NoPickaxeStaminaDrain { get; private set; }
+
+        /// <summary>Until then the stamina bar stays shown while stamina is not free.</summary>
+        public DateTime ShowStaminaUntil { get; set; }
+
+        private void Awake()
+        {
+            Instance = this;
+            Log = Logger;
+
+            // No older key names are known, so no legacy value is passed. Higher orders are listed
+            // first within a section.
+            ModEnabled = ConfigMigration.BindBoolean(Config, "ModEnabled", null, Describe("Makes the local player's stamina free.", 3));
+            OnlySelectedActivities = ConfigMigration.BindBoolean(Config, "OnlySelectedActivities", null, Describe("Frees only the activities chosen under Stamina Filters.", 2), defaultValue: false);
+            DebugLogging = ConfigMigration.BindBoolean(Config, "DebugLogging", null, Describe("Logs tool swings' stamina use.", 1), defaultValue: false);
+            NoRunningStaminaDrain = ConfigMigration.BindActivityBoolean(Config, "NoRunningStaminaDrain", null, Describe("Running is free.", 7));
+            NoSwimmingStaminaDrain = ConfigMigration.BindActivityBoolean(Config, "NoSwimmingStaminaDrain", null, Describe("Swimming is free.", 6));
+            NoEncumberedStaminaDrain = ConfigMigration.BindActivityBoolean(Config, "NoEncumberedStaminaDrain", null, Describe("Carrying too much does not drain stamina.", 5));
+            NoBuildingStaminaDrain = ConfigMigration.BindActivityBoolean(Config, "NoBuildingStaminaDrain", null, Describe("Building and repairing are free.", 4));
+            NoHoeStaminaDrain = ConfigMigration.BindActivityBoolean(Config, "NoHoeStaminaDrain", null, Describe("Shaping terrain is free.", 3));
+            NoCultivatorStaminaDrain = ConfigMigration.BindActivityBoolean(Config, "NoCultivatorStaminaDrain", null, Describe("Cultivating is free.", 2));
+            NoPickaxeStaminaDrain = ConfigMigration.BindActivityBoolean(Config, "NoPickaxeStaminaDrain", null, Describe("Pickaxe swings are free.", 1));
+
+            Config.SettingChanged += (_, _) => ShowStaminaUntil = DateTime.UtcNow.AddSeconds(5);
+            new Harmony(ModGuid).PatchAll();
+        }
+
+        private static ConfigDescription Describe(string description, int order)
+        {
+            return new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = order });
+        }
+    }
+
     internal static class ConfigMigration
     {
         /// <summary>
