@@ -36,7 +36,7 @@ namespace BepInEx
             Logger = new ManualLogSource(info.Name);
         }
 
-        public ConfigFile Config { get; }
+        protected ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }
 }
@@ -60,7 +60,6 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; internal init; }
         public ConfigDescription Description { get; internal init; }
         internal abstract string GetSerializedValue();
-        public abstract void SetSerializedValue(string value);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -92,7 +91,7 @@ namespace BepInEx.Configuration
         internal override string GetSerializedValue() => Convert.ToString(_value, CultureInfo.InvariantCulture);
 
         /// <summary>Text that does not parse as T leaves the value as it is.</summary>
-        public override void SetSerializedValue(string value)
+        public void SetSerializedValue(string value)
         {
             try
             {
