@@ -136,8 +136,8 @@ namespace InfiniteStaminaMod.Patches
         /// Calling RPC_UseStamina directly bypasses the Player.UseStamina prefix. The sender
         /// argument is passed as 0.
         /// </summary>
-        private static readonly global::System.Action<Player, long, float> ConsumeStamina =
-            AccessTools.MethodDelegate<global::System.Action<Player, long, float>>(
+        private static readonly Action<Player, long, float> ConsumeStamina =
+            AccessTools.MethodDelegate<Action<Player, long, float>>(
                 AccessTools.Method(typeof(Player), "RPC_UseStamina", new[] { typeof(long), typeof(float) }));
 
         internal static bool HaveStamina(Character character, float stamina, bool free)
