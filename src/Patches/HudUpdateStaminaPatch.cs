@@ -47,7 +47,7 @@ internal static class HudUpdateStaminaPatch
             return true;
         }
 
-        var isCompatibleActivity = false;
+        var isFreeActivity = false;
         if (player.IsEncumbered())
         {
             // Encumbrance without its setting keeps the bar shown, whatever else the player is
@@ -57,7 +57,7 @@ internal static class HudUpdateStaminaPatch
                 return false;
             }
 
-            isCompatibleActivity = true;
+            isFreeActivity = true;
         }
 
         if (player.IsSwimming() && !player.IsOnGround())
@@ -73,7 +73,7 @@ internal static class HudUpdateStaminaPatch
                 return false;
             }
 
-            isCompatibleActivity = true;
+            isFreeActivity = true;
         }
 
         if (player.InPlaceMode())
@@ -94,6 +94,6 @@ internal static class HudUpdateStaminaPatch
             }
         }
 
-        return isCompatibleActivity;
+        return isFreeActivity;
     }
 }
